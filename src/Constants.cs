@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class Constants : Singleton<Constants>
+{
+	private void Start()
+	{
+		DontDestroyOnLoad(this);
+	}
+}
