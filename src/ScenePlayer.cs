@@ -260,7 +260,7 @@ public class ScenePlayer : MonoBehaviour
         else
         {
             SetLevel(1);
-            SystemWebGameController.Get.SendOutput(m_webPlayerId, "WIN");
+            SystemWebGameController.Get.SendOutput(m_webPlayerId, "LOSE");
 
             // Flash for a couple of seconds on loss.
             m_flashTimer = 2f;
