@@ -5,7 +5,7 @@ public class Environment : MonoBehaviour
 {
     [SerializeField] private BoxCollider m_spawnArea;
     [SerializeField] private BoxCollider m_playableArea;
-    [SerializeField] private List<Pickup> m_pickupPrefabs = new List<Pickup>();
+    [SerializeField] private List<Pickup> m_pickupPrefabs;
     [SerializeField] private MinMaxRange m_pickupFrequency = new MinMaxRange(2.0f, 5.0f);
     [SerializeField] private int m_maxPickups = 8;
     private List<Pickup> m_spawnedPickups = new List<Pickup>();

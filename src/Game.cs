@@ -48,12 +48,7 @@ public class Game : Singleton<Game>
 
     private void Start()
     {
-        SystemWebGameController.Get.CreateGame(m_gameName, OnGameCreated);
-    }
-
-    private void OnGameCreated(string error)
-    {
-        Debug.Log(string.IsNullOrEmpty(error) ? "Web game created: " + m_gameName : "No web game: " + error);
+        SystemWebGameController.Get.CreateGame(m_gameName, error => Debug.Log(string.IsNullOrEmpty(error) ? "Web game created: " + m_gameName : "No web game: " + error));
     }
 
     private void Update()

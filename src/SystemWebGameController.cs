@@ -67,6 +67,14 @@ public class SystemWebGameController : Singleton<SystemWebGameController>
 
     public string GetNextInput(int playerId)
     {
+        // Oldest input first.
+        WebPlayer webPlayer;
+        if (m_players.TryGetValue((uint)playerId, out webPlayer) && webPlayer.m_input.Count > 0)
+        {
+            string input = webPlayer.m_input[0];
+            webPlayer.m_input.RemoveAt(0);
+            return input;
+        }
         return null;
     }
 

@@ -40,7 +40,7 @@ public class GameTests : IDisposable
         return player;
     }
 
-    static Pickup Spawn(Pickup.PickupType type, float x)
+    internal static Pickup Spawn(Pickup.PickupType type, float x)
     {
         Pickup prefab = Scene.Get<List<Pickup>>(Game.Get.GetEnvironment(), "m_pickupPrefabs").Find(p => p.GetPickupType() == type);
         Pickup pickup = Object.Instantiate(prefab, new Vector3(x, 0, 0), Quaternion.identity);
@@ -150,19 +150,12 @@ public class GameTests : IDisposable
     }
 
     [Fact]
-    public void ItemAddsASecretItemThatCountsButIsNotShown()
+    public void ASecretItemCountsUnseenAndAFullInventoryReplacesItsOldestItemThatIsNotSecret()
     {
         ScenePlayer player = Avatar(0);
         player.StartAction(Game.eAction.Item, "Small");
         Assert.Equal(1, player.GetInventoryScore());
         Assert.Empty(Slots(player));
-    }
-
-    [Fact]
-    public void AFullInventoryReplacesItsOldestItemThatIsNotSecret()
-    {
-        ScenePlayer player = Avatar(0);
-        player.StartAction(Game.eAction.Item, "Small");
         for (int i = 0; i < 4; i++)
         {
             Collect(player, Medium);

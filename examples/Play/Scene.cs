@@ -1,5 +1,5 @@
-// The host's part: what the Unity scene file and the prefabs hold, set up as Unity's loader does it (private
-// serialized fields set by reflection, the scene's objects woken once all of them are set up). Art is blank Sprites.
+// The host's part: the Unity scene file and prefabs, set up as Unity's loader does (private serialized fields
+// set by reflection, scene objects woken once all are set up). Art is blank Sprites.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,7 +9,7 @@ using UnityEngine;
 
 public static class Scene
 {
-    public static void Build(string gameName = "Phone Game", int maxPickups = 8)
+    public static void Build(int maxPickups = 8)
     {
         // The ScenePlayer prefab.
         GameObject player = Make("ScenePlayer");
@@ -35,18 +35,17 @@ public static class Scene
         // The environment, with a pickup prefab per type.
         GameObject environment = Make("Environment");
         Func<string, float, float, BoxCollider> area = (name, width, height) => Add<BoxCollider>(Make(name, environment.transform), "size", new Vector3(width, height, 0));
-        List<Pickup> pickups = types.Select(t => Add<Pickup>(Add<SpriteRenderer>(Make("Pickup" + t), "sprite", Blank(t + " pickup")).gameObject, "m_pickupType", t)).ToList();
+        List<Pickup> pickups = types.Select(t => Add<Pickup>(Make("Pickup" + t), "m_pickupType", t)).ToList();
         Environment env = Add<Environment>(environment, "m_spawnArea", area("SpawnArea", 120, 80), "m_playableArea", area("PlayableArea", 600, 400),
             "m_pickupPrefabs", pickups, "m_maxPickups", maxPickups);
 
         GameObject game = Make("Game");
-        Add<Game>(game, "m_gameName", gameName, "m_playerPrefab", playerPrefab, "m_environment", env);
+        Add<Game>(game, "m_gameName", "Phone Game", "m_playerPrefab", playerPrefab, "m_environment", env);
 
         // SystemMain and its system prefabs.
         GameObject systemGame = Make("SystemGame");
         Camera camera = Add<Camera>(Make("GameCamera", systemGame.transform), "orthographicSize", 250f);
-        GameObject particle = Add<SpriteRenderer>(Make("OceanParticle"), "sprite", Blank("wave")).gameObject;
-        List<Component> systems = new List<Component> { Add<SystemGame>(systemGame, "m_gameCamera", camera, "m_particles", List<SystemGame>("OceanParticle", new[] { new object[] { "m_prefab", particle } })),
+        List<Component> systems = new List<Component> { Add<SystemGame>(systemGame, "m_gameCamera", camera, "m_particles", List<SystemGame>("OceanParticle", new[] { new object[] { "m_prefab", Make("OceanParticle") } })),
             Make("SystemWebGameController").AddComponent<SystemWebGameController>(), Make("Constants").AddComponent<Constants>() };
         GameObject main = Make("SystemMain");
         Add<SystemMain>(main, "m_systems", systems);
