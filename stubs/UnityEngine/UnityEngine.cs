@@ -340,6 +340,7 @@ namespace UnityEngine
 
         public WWW(string url, WWWForm form)
         {
+            s_requests.RemoveAll(r => r.IsCompleted);
             s_requests.Add(m_request = Post(url, form));
         }
 
