@@ -240,8 +240,7 @@ public class ScenePlayer : MonoBehaviour
 
             if(dict.ContainsKey(type))
             {
-                float pow = Mathf.Pow(10, (float)(dict[type] - 1));
-                score += points * System.Convert.ToInt32(pow);
+                score += points * System.Convert.ToInt32(Mathf.Pow(10, dict[type] - 1));
             }
         }
 

@@ -49,7 +49,7 @@ public class SystemGame : Singleton<SystemGame>
             if(SystemTime.TimePassed(particle.m_frequency) && 
                 particle.m_prefab != null)
             {
-                GameObject go = Instantiate(particle.m_prefab, (Vector2)m_gameCamera.ViewportToWorldPoint(new Vector2(Random.Range(-1.0f, 2.0f), Random.Range(-1.0f, 2.0f))), Quaternion.identity) as GameObject;
+                GameObject go = Instantiate(particle.m_prefab, (Vector2)m_gameCamera.ViewportToWorldPoint(new Vector2(Random.Range(-1.0f, 2.0f), Random.Range(-1.0f, 2.0f))), Quaternion.identity);
                 go.transform.parent = transform;
 
                 particle.m_frequency.Randomise();

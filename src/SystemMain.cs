@@ -38,7 +38,7 @@ public class SystemMain : Singleton<SystemMain>
         //Create systems
         foreach (Component componentPref in m_systems)
         {
-            Transform temp = (Instantiate(componentPref.gameObject) as GameObject).transform;
+            Transform temp = Instantiate(componentPref.gameObject).transform;
             temp.name = componentPref.name;
             temp.parent = transform;
         }
