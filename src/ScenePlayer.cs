@@ -365,9 +365,9 @@ public class ScenePlayer : MonoBehaviour
         SetVisualState(PlayerSize.Small, "Idle");
 
         Color basicColor = ColorX.HexToRGB("ccd1b8");
-        float randomRange = 0.1f;
-        float randomColorRange = 0.9f;
-        Color randomColor = new Color(Random.Range(randomRange, randomColorRange), Random.Range(randomRange, randomColorRange), Random.Range(randomRange, randomColorRange));
+        float randomColorMin = 0.1f;
+        float randomColorMax = 0.9f;
+        Color randomColor = new Color(Random.Range(randomColorMin, randomColorMax), Random.Range(randomColorMin, randomColorMax), Random.Range(randomColorMin, randomColorMax));
         
         Color mergedColor = new Color( (randomColor.r + basicColor.r) / 2f, (randomColor.g + basicColor.g) / 2f, (randomColor.b + basicColor.b) / 2f);
 
@@ -430,9 +430,9 @@ public class ScenePlayer : MonoBehaviour
     	switch (m_state)
 		{
             case State.Wander:
-                Vector3 targetPosition = m_targetPosition - transform.position;
-                targetPosition.Normalize();
-                this.transform.position += (targetPosition * m_wanderSpeed * Time.fixedDeltaTime);
+                Vector3 direction = m_targetPosition - transform.position;
+                direction.Normalize();
+                this.transform.position += (direction * m_wanderSpeed * Time.fixedDeltaTime);
 
                 if(Vector3.Distance(transform.position, m_targetPosition) < 5f)
                 {
@@ -440,9 +440,9 @@ public class ScenePlayer : MonoBehaviour
                 }
             break;
             case State.ChaseRitual:
-                targetPosition = m_targetPosition - transform.position;
-                targetPosition.Normalize();
-                this.transform.position += (targetPosition * m_chaseSpeed * Time.fixedDeltaTime);
+                direction = m_targetPosition - transform.position;
+                direction.Normalize();
+                this.transform.position += (direction * m_chaseSpeed * Time.fixedDeltaTime);
 
                 if(Vector3.Distance(transform.position, m_targetPosition) < 5f)
                 {
@@ -456,9 +456,9 @@ public class ScenePlayer : MonoBehaviour
                     break;
                 }
 
-                targetPosition = m_targetPickup.transform.position - transform.position;
-                targetPosition.Normalize();
-                this.transform.position += (targetPosition * m_chaseSpeed * Time.fixedDeltaTime);
+                direction = m_targetPickup.transform.position - transform.position;
+                direction.Normalize();
+                this.transform.position += (direction * m_chaseSpeed * Time.fixedDeltaTime);
 
                 if(Vector3.Distance(transform.position, m_targetPickup.transform.position) < 5f)
                 {

@@ -38,9 +38,9 @@ public class SystemMain : Singleton<SystemMain>
         //Create systems
         foreach (Component componentPref in m_systems)
         {
-            Transform temp = Instantiate(componentPref.gameObject).transform;
-            temp.name = componentPref.name;
-            temp.parent = transform;
+            Transform system = Instantiate(componentPref.gameObject).transform;
+            system.name = componentPref.name;
+            system.parent = transform;
         }
     }
 
