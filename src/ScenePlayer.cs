@@ -373,7 +373,7 @@ public class ScenePlayer : MonoBehaviour
 
         SetColor(mergedColor);
 		m_talkTextMesh.gameObject.SetActive(false);
-		SetState(ScenePlayer.State.Idle);  
+		SetState(State.Idle);  
         UpdateInventoryVisuals();
     }
     
@@ -414,7 +414,7 @@ public class ScenePlayer : MonoBehaviour
                 m_talkTimer -= Time.deltaTime;
                 if (m_talkTimer <= 0.0f)
                 {
-                    SetState(ScenePlayer.State.Idle);
+                    SetState(State.Idle);
                 }
 			break;
             case State.Wander:

@@ -23,7 +23,7 @@ public class SystemWebGameController : Singleton<SystemWebGameController>
     public delegate void CallbackGameCreate(string error);
 
     private bool m_gameActive = false;
-    private uint m_gameId = 0xffffffff;
+    private uint m_gameId = uint.MaxValue;
     private string m_gameName = string.Empty;
     private Dictionary<uint, WebPlayer> m_players = new Dictionary<uint, WebPlayer>();
 
